@@ -6,20 +6,15 @@ using System.Windows.Controls;
 using System.Threading.Tasks;
 
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Grid.TreeList;
 using DevExpress.Xpf.Grid.DragDrop;
 using DevExpress.Xpf.Bars;
-using DevExpress.Xpf.Editors;
 using DevExpress.XtraEditors.DXErrorProvider;
 
 using JALLATIX.CU.Common.UI;
 using JALLATIX.CU.Common.Utils;
 using JALLATIX.CU.Common.ViewModel;
-using JALLATIX.CU.Common.ViewModel.DeviceTree;
 using JALLATIX.CU.CameraManagement.ViewModel;
-using JALLATIX.CU.CameraManagement.Resources;
 using JALLATIX.CU.Entity.DTO;
-using JALLATIX.EIVS.Framework.Helpers;
 using System.Windows.Input;
 using System.Windows.Threading;
 

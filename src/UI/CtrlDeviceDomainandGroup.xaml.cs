@@ -3,8 +3,6 @@ using JALLATIX.CU.Common.UI;
 
 using System.Windows;
 using System.Windows.Controls;
-using JALLATIX.CU.CommonBusiness.Application;
-using JALLATIX.CU.CommonBusiness.Common;
 
 namespace JALLATIX.CU.CameraManagement.UI
 {

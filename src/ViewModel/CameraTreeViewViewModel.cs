@@ -8,11 +8,9 @@ using System.Windows.Threading;
 using JALLATIX.CU.CameraManagementBusiness;
 using JALLATIX.CU.Common.Utils;
 using JALLATIX.CU.Common.ViewModel;
-using JALLATIX.CU.Common.ViewModel.Dialog;
 using JALLATIX.CU.CommonBusiness.TreeView;
 using JALLATIX.CU.Entity.DTO;
 using JALLATIX.CU.Entity.Enums;
-using JALLATIX.CU.Resource;
 using JALLATIX.EIVS.CoreService;
 using JALLATIX.EIVS.CoreService.Exceptions;
 using JALLATIX.EIVS.CoreService.Extensions;
@@ -185,9 +183,8 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         /// <param name="newItem"></param>
         internal void AddGroupItem(DeviceGroupItem newItem)
         {
-            // Keyed by GroupID, while OnLoaded keys the same dictionary by GroupCode, so
-            // GetDeviceGroup finds an item added here only when both values match.
-            _deviceGroupDict[newItem.Entity.GroupID] = newItem;
+            // Keyed by GroupCode, as OnLoaded keys the same dictionary, so GetDeviceGroup finds it.
+            _deviceGroupDict[newItem.Entity.GroupCode] = newItem;
         }
 
         /// <summary>

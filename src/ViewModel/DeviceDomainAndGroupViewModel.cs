@@ -8,7 +8,6 @@ using JALLATIX.CU.CommonBusiness.Device;
 using JALLATIX.CU.CommonBusiness.TreeView;
 using JALLATIX.CU.Common.Utils;
 using JALLATIX.CU.Common.ViewModel;
-using JALLATIX.CU.Common.ViewModel.Dialog;
 using JALLATIX.CU.Entity.DTO;
 using JALLATIX.EIVS.CoreService;
 

@@ -2,18 +2,11 @@ using System.Linq.Expressions;
 using System.Windows;
 using JALLATIX.CU.Common.Utils;
 using JALLATIX.CU.Common.ViewModel;
-using JALLATIX.CU.Common.ViewModel.Dialog;
 using JALLATIX.CU.CommonBusiness.Device;
 using JALLATIX.CU.CommonBusiness.TreeView;
 using JALLATIX.CU.Entity.DTO;
-using JALLATIX.CU.Entity.Utils;
-using JALLATIX.CU.Resource;
 using JALLATIX.EIVS.CoreService;
-using JALLATIX.EIVS.CoreService.Logging;
 using System.Windows.Input;
-using JALLATIX.CU.Common.WPFControl;
-using JALLATIX.CU.Common.ViewModel.Dialog.Ptz;
-using JALLATIX.CU.Common.Module.Ptz;
 using JALLATIX.CU.Entity.Enums;
 
 namespace JALLATIX.CU.CameraManagement.ViewModel

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Threading;
 using JALLATIX.CU.Common.ViewModel;
 using JALLATIX.CU.Entity.DTO;
-using JALLATIX.CU.Common.Logic.Utils;
 using JALLATIX.EIVS.CoreService.Utils;
 using JALLATIX.CU.Entity.Enums;
 using JALLATIX.EIVS.CoreService.Extensions;
