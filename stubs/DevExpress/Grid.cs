@@ -133,8 +133,16 @@ namespace DevExpress.Xpf.Grid
 
     public class TreeListColumn : FrameworkContentElement
     {
+        public static readonly DependencyProperty HeaderProperty =
+            DependencyProperty.Register("Header", typeof(object), typeof(TreeListColumn));
+
         public string FieldName { get; set; }
-        public object Header { get; set; }
+
+        public object Header
+        {
+            get { return GetValue(HeaderProperty); }
+            set { SetValue(HeaderProperty, value); }
+        }
     }
 
     public class TreeListCellValidationEventArgs : EventArgs
@@ -480,7 +488,8 @@ namespace DevExpress.Xpf.Grid
             bool first = true;
             foreach (TreeListColumn column in DataControl == null ? Enumerable.Empty<TreeListColumn>() : DataControl.Columns)
             {
-                var gridColumn = new GridViewColumn { Header = column.Header, Width = first ? 260 : 110 };
+                var gridColumn = new GridViewColumn { Width = first ? 260 : 110 };
+                BindingOperations.SetBinding(gridColumn, GridViewColumn.HeaderProperty, new Binding("Header") { Source = column });
                 string path = "Content." + column.FieldName;
                 if (first)
                 {

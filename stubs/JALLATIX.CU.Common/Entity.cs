@@ -2,6 +2,9 @@
 // platform server, the business layer and the plug-in pass around.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 
 namespace JALLATIX.CU.Entity.Enums
 {
@@ -142,8 +145,8 @@ namespace JALLATIX.CU.Entity.DTO
         public PageInfo PageInfo { get; set; }
     }
 
-    /// <summary>The search fields of the camera management screen.</summary>
-    public class DevSearchEntity
+    /// <summary>The search fields of the camera management screen; a device IP that is set must be an IPv4 address.</summary>
+    public class DevSearchEntity : IDataErrorInfo
     {
         public string CameraName { get; set; }
         public CameraType CamType { get; set; }
@@ -160,6 +163,24 @@ namespace JALLATIX.CU.Entity.DTO
                 return string.IsNullOrEmpty(CameraName) && CamType == CameraType.All
                     && (DevVender == null || DevVender.IsAll) && string.IsNullOrEmpty(Position)
                     && OnlineStatue == OnlineStatueType.All && string.IsNullOrEmpty(DeviceIP);
+            }
+        }
+
+        public string Error
+        {
+            get { return this["DeviceIP"]; }
+        }
+
+        public string this[string columnName]
+        {
+            get
+            {
+                if (columnName != "DeviceIP" || string.IsNullOrEmpty(DeviceIP)) return null;
+                string[] parts = DeviceIP.Split('.');
+                byte part;
+                return parts.Length == 4 && parts.All(p => byte.TryParse(p, NumberStyles.None, CultureInfo.InvariantCulture, out part))
+                    ? null
+                    : "The device IP is not an IPv4 address.";
             }
         }
     }

@@ -100,7 +100,6 @@ namespace JALLATIX.CU.Common.UI
 
         public BaseWindow()
         {
-            SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             DataContextChanged += (s, e) =>
             {
