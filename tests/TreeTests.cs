@@ -1,18 +1,65 @@
+using System.Collections.Generic;
 using System.Linq;
 using JALLATIX.CU.CameraManagement.ViewModel;
 using JALLATIX.CU.Common.ViewModel;
+using JALLATIX.CU.Entity.DTO;
 using Xunit;
 
 namespace JALLATIX.CU.CameraManagement.Tests
 {
+    /// <summary>The management tree on the stand-in store (stubs/JALLATIX.CU.Common/Data/platform.xml).</summary>
     public class TreeTests
     {
+        private static IEnumerable<string> Names(IEnumerable<TreeItemBase> items)
+        {
+            return items.Select(p => p.DisplayText);
+        }
+
         [Fact]
-        public void LoadInfoGivesDomainsWithTheirGroups()
+        public void LoadInfoGivesDomainsWithTheirGroupsAndRaisesDataLoaded()
+        {
+            var tree = new CameraTreeViewViewModel();
+            bool loadedWhileRefreshBlocked = false;
+            tree.DataLoaded += (s, e) => loadedWhileRefreshBlocked = !tree.CanRefreshData;
+
+            tree.LoadInfo();
+
+            Assert.True(loadedWhileRefreshBlocked);
+            Assert.True(tree.CanRefreshData);
+            Assert.Equal(new[] { "Headquarters", "Branch office" }, Names(tree.RootDataSource));
+            TreeItemBase headquarters = tree.RootDataSource[0];
+            // The empty group "Parking" stays; the other domain's group "Partner site" is left out.
+            Assert.Equal(new[] { "Building A", "Parking" }, Names(headquarters.Children));
+            Assert.Equal(new[] { "Floor 1", "Floor 2" }, Names(headquarters.Children[0].Children));
+            Assert.Equal(new[] { "Lobby" }, Names(tree.RootDataSource[1].Children));
+            Assert.Same(headquarters.Children[0].Children[1], tree.GetDeviceGroup("G3"));
+            Assert.Null(tree.GetDeviceGroup("X1"));
+        }
+
+        [Fact]
+        public void RefreshCameraListEmptiesAndReloadsTheTree()
         {
             var tree = new CameraTreeViewViewModel();
             tree.LoadInfo();
-            Assert.Equal(new[] { "Headquarters", "Branch office" }, tree.RootDataSource.Select(p => p.DisplayText));
+            TreeItemBase before = tree.RootDataSource[0];
+
+            tree.RefreshCameraList();
+
+            Assert.Equal(new[] { "Headquarters", "Branch office" }, Names(tree.RootDataSource));
+            Assert.NotSame(before, tree.RootDataSource[0]);
+            Assert.NotSame(before.Children[0], tree.GetDeviceGroup("G1"));
+        }
+
+        [Fact]
+        public void AGroupAddedAfterTheLoadIsFoundByItsCode()
+        {
+            var tree = new CameraTreeViewViewModel();
+            tree.LoadInfo();
+            var added = new DeviceGroupItem(new DeviceGroupEntity { GroupCode = "N9", GroupName = "Group1", DomainCode = "D1" });
+
+            tree.AddGroupItem(added);
+
+            Assert.Same(added, tree.GetDeviceGroup("N9"));
         }
     }
 }
