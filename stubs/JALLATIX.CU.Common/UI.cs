@@ -50,6 +50,22 @@ namespace JALLATIX.CU.Common.UI
         }
     }
 
+    internal static class DialogPanel
+    {
+        /// <summary>The elements one below the other, above an OK (default) and a Cancel button.</summary>
+        public static StackPanel Create(out Button ok, params UIElement[] elements)
+        {
+            ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75 };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(ok);
+            buttons.Children.Add(new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 });
+            var panel = new StackPanel { Margin = new Thickness(10) };
+            foreach (UIElement element in elements) panel.Children.Add(element);
+            panel.Children.Add(buttons);
+            return panel;
+        }
+    }
+
     internal static class ValidationCheck
     {
         /// <summary>True when a binding below the element holds an invalid value; shows the first error when asked.</summary>
@@ -155,17 +171,9 @@ namespace JALLATIX.CU.Common.UI
 
         public WinTipActConfirm()
         {
-            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75 };
-            var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
+            Button ok;
+            Content = DialogPanel.Create(out ok, message, doNotAskAgain);
             ok.Click += (s, e) => DialogResult = true;
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            var panel = new StackPanel { Margin = new Thickness(10) };
-            panel.Children.Add(message);
-            panel.Children.Add(doNotAskAgain);
-            panel.Children.Add(buttons);
-            Content = panel;
             SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Owner = Application.Current == null ? null : Application.Current.MainWindow;

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DevExpress.Xpf.Grid;
+using JALLATIX.CU.Common.UI;
 using JALLATIX.CU.Common.ViewModel;
 using JALLATIX.EIVS.CoreService.Extensions;
 
@@ -220,19 +221,11 @@ namespace JALLATIX.CU.Common.Utils
 
             var box = new TextBox { Text = Convert.ToString(oldValue), MinWidth = 240 };
             var error = new TextBlock { Foreground = Brushes.Red };
-            var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75 };
-            var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 75 };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            var panel = new StackPanel { Margin = new Thickness(10) };
-            panel.Children.Add(box);
-            panel.Children.Add(error);
-            panel.Children.Add(buttons);
+            Button ok;
             var window = new Window
             {
                 Title = Convert.ToString(column.Header),
-                Content = panel,
+                Content = DialogPanel.Create(out ok, box, error),
                 SizeToContent = SizeToContent.WidthAndHeight,
                 Owner = Window.GetWindow(treeList),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
