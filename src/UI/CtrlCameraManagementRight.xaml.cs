@@ -293,6 +293,7 @@ namespace JALLATIX.CU.CameraManagement.UI
             else if (this.ViewModel.TreeViewModel.SelectedSingleItem is VideoTreeItemViewModel)
             {
                 this.newGroup.IsVisible = false;
+                this.renameGroup.IsVisible = true;
                 this.deleteGroup.IsVisible = true;
                 this.copyGroup.IsVisible = true;
                 this.moveGroup.IsVisible = true;
