@@ -239,14 +239,14 @@ namespace JALLATIX.CU.CommonBusiness
             }
         }
 
-        /// <summary>Takes each camera out of the group that its GroupCode names.</summary>
+        /// <summary>Takes each camera out of the group that its GroupCode names ("0" or "0#" and the domain: the root).</summary>
         public static void RemoveCameras(IEnumerable<VideoInChanInfo> cameras)
         {
             lock (Gate)
             {
                 foreach (VideoInChanInfo entity in cameras)
                 {
-                    Leave(FindCamera(entity.CameraCode), entity.GroupCode);
+                    Leave(FindCamera(entity.CameraCode), entity.GroupCode == "0#" + entity.DomainCode ? Root : entity.GroupCode);
                 }
             }
         }
