@@ -51,6 +51,23 @@ namespace JALLATIX.CU.CameraManagement.Tests
         }
 
         [Fact]
+        public void ASearchShowsTheMatchesUnderTheirGroupsAndExpandsToEach()
+        {
+            var tree = new CameraTreeViewViewModel();
+            var expanded = new List<string>();
+            tree.ExpandToRow = p => expanded.Add(p.Parent.DisplayText + "/" + p.DisplayText);
+            tree.DataLoaded += (s, e) => tree.ExpandSearchedItems();
+            var query = new PageInfo { FromIndex = 1, ToIndex = 1024, QueryCondition = new QueryCondition() };
+            query.QueryCondition.QueryFieldList.Add(new QueryField { Field = "DevName", QueryType = Entity.Enums.QueryType.Like, Value = "STA" });
+
+            tree.QuerySubDevInGreatNet(new DevSearchParamEntity { DomainCode = string.Empty, GroupID = string.Empty, PageInfo = query }, null);
+
+            Assert.Equal(new[] { "Headquarters" }, Names(tree.RootDataSource));
+            Assert.Equal(new[] { "Building A" }, Names(tree.RootDataSource[0].Children));
+            Assert.Equal(new[] { "Floor 1/Stairs", "Floor 2/Stairs" }, expanded.OrderBy(p => p));
+        }
+
+        [Fact]
         public void AGroupAddedAfterTheLoadIsFoundByItsCode()
         {
             var tree = new CameraTreeViewViewModel();
