@@ -16,7 +16,7 @@ namespace JALLATIX.CU.CameraManagement.Tests
         }
 
         [Fact]
-        public void LoadInfoGivesDomainsWithTheirGroupsAndRaisesDataLoaded()
+        public void LoadInfoGivesDomainsWithTheirGroupsAndRefreshCameraListReloadsThem()
         {
             var tree = new CameraTreeViewViewModel();
             bool loadedWhileRefreshBlocked = false;
@@ -34,20 +34,12 @@ namespace JALLATIX.CU.CameraManagement.Tests
             Assert.Equal(new[] { "Lobby" }, Names(tree.RootDataSource[1].Children));
             Assert.Same(headquarters.Children[0].Children[1], tree.GetDeviceGroup("G3"));
             Assert.Null(tree.GetDeviceGroup("X1"));
-        }
-
-        [Fact]
-        public void RefreshCameraListEmptiesAndReloadsTheTree()
-        {
-            var tree = new CameraTreeViewViewModel();
-            tree.LoadInfo();
-            TreeItemBase before = tree.RootDataSource[0];
 
             tree.RefreshCameraList();
 
             Assert.Equal(new[] { "Headquarters", "Branch office" }, Names(tree.RootDataSource));
-            Assert.NotSame(before, tree.RootDataSource[0]);
-            Assert.NotSame(before.Children[0], tree.GetDeviceGroup("G1"));
+            Assert.NotSame(headquarters, tree.RootDataSource[0]);
+            Assert.Same(tree.RootDataSource[0].Children[0], tree.GetDeviceGroup("G1"));
         }
 
         [Fact]

@@ -30,9 +30,6 @@ namespace DevExpress.Xpf.Bars
         public static readonly DependencyProperty CommandProperty =
             DependencyProperty.Register("Command", typeof(ICommand), typeof(BarButtonItem));
 
-        public static readonly DependencyProperty IsVisibleProperty =
-            DependencyProperty.Register("IsVisible", typeof(bool), typeof(BarButtonItem), new PropertyMetadata(true));
-
         public event ItemClickEventHandler ItemClick;
 
         public object Content
@@ -47,11 +44,7 @@ namespace DevExpress.Xpf.Bars
             set { SetValue(CommandProperty, value); }
         }
 
-        public bool IsVisible
-        {
-            get { return (bool)GetValue(IsVisibleProperty); }
-            set { SetValue(IsVisibleProperty, value); }
-        }
+        public bool IsVisible { get; set; } = true;
 
         internal void PerformClick()
         {

@@ -43,7 +43,6 @@ namespace DevExpress.Xpf.Grid
         public TreeListViewHitTest HitTest { get; private set; }
     }
 
-    /// <summary>A row of the tree: its content, its child nodes and its place among the rows.</summary>
     public class TreeListNode : INotifyPropertyChanged
     {
         private bool isExpanded;
@@ -147,15 +146,11 @@ namespace DevExpress.Xpf.Grid
 
     public class TreeListCellValidationEventArgs : EventArgs
     {
-        public TreeListCellValidationEventArgs(object row, TreeListColumn column, object value)
+        public TreeListCellValidationEventArgs(object value)
         {
-            Row = row;
-            Column = column;
             Value = value;
         }
 
-        public object Row { get; private set; }
-        public TreeListColumn Column { get; private set; }
         public object Value { get; private set; }
         public string ErrorContent { get; private set; }
         public bool IsValid { get { return ErrorContent == null; } }
@@ -364,7 +359,6 @@ namespace DevExpress.Xpf.Grid
             HasValidationError = false;
         }
 
-        /// <summary>Runs the ValidateCell handlers on an edited value, as the cell editor does.</summary>
         public void RaiseValidateCell(TreeListCellValidationEventArgs e)
         {
             if (ValidateCell != null) ValidateCell(this, e);
@@ -450,7 +444,6 @@ namespace DevExpress.Xpf.Grid
             if (DataControl != null) DataControl.OnDataChanged(sender, e);
         }
 
-        /// <summary>Shows the rows whose parents are all expanded.</summary>
         internal void RefreshRows()
         {
             List<object> selected = SelectedRows.ToList();

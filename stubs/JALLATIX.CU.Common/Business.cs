@@ -20,7 +20,6 @@ namespace JALLATIX.CU.CommonBusiness.TreeView
 
         public static List<DeviceGroupEntity> DeviceGroupList { get; private set; }
 
-        /// <summary>The domains whose groups could not be read, with the error.</summary>
         public static Dictionary<string, IVSException> ExceptionDomains { get; private set; }
 
         internal static void Load()
@@ -90,7 +89,6 @@ namespace JALLATIX.CU.CameraManagementBusiness
             DeviceTreeBusiness.Clear();
         }
 
-        /// <summary>Creates a group on the server under a group, and links it to that group.</summary>
         public DeviceGroupEntity GetNewDevGroup(DeviceGroupEntity parent, string name)
         {
             DeviceGroupEntity group = PlatformServer.AddGroup(parent.DomainCode, parent.GroupCode, name);
@@ -100,7 +98,6 @@ namespace JALLATIX.CU.CameraManagementBusiness
             return group;
         }
 
-        /// <summary>Creates a group on the server at a domain's root, and links it to that domain.</summary>
         public DeviceGroupEntity GetNewDevGroup(DomainEntity domain, string name)
         {
             DeviceGroupEntity group = PlatformServer.AddGroup(domain.DomainCode, "0", name);

@@ -31,18 +31,15 @@ namespace JALLATIX.CU.Common.ViewModel
 
         public bool IsDummyItem { get; set; }
 
-        /// <summary>Leaves out the groups and cameras of other domains.</summary>
         public bool IsExceptExdomain { get; set; }
 
         public IVSDeviceType ShowDeviceType { get; set; }
         public bool ShowEmptyGroups { get; set; }
 
-        /// <summary>Loads a node's cameras only when it is first opened.</summary>
         public bool IsLazyLoad { get; set; }
 
         public bool IsCalcTotal { get; set; }
 
-        /// <summary>Decides which cameras the tree shows.</summary>
         public Func<VideoInChanInfo, bool> PreFilter { get; set; }
 
         public ObservableCollectionAdv<TreeItemBase> RootDataSource { get; private set; }
@@ -73,14 +70,13 @@ namespace JALLATIX.CU.Common.ViewModel
             get { return ((DeviceTreeDataProvider<VideoInChanInfo, CameraTreeItemViewModel>)DataProvider).ItemsList; }
         }
 
-        /// <summary>Adds the domains with their groups (and, unless lazy, their cameras) to the tree.</summary>
+        /// <summary>Adds the domains with their groups to the tree; a node's cameras load when it is opened.</summary>
         public void LoadInfo()
         {
             if (ShowIVSProgressBar != null) ShowIVSProgressBar();
             DeviceTreeViewModel.LoadDataSource(false);
             List<DomainEntity> domains = new DeviceManageBusiness().GetDomainInfoInTree();
             List<DeviceGroupEntity> groups = Groups();
-            Dictionary<TreeItemBase, List<VideoInChanInfo>> cameras = new Dictionary<TreeItemBase, List<VideoInChanInfo>>();
             OnUi(() =>
             {
                 foreach (DomainEntity domain in domains)
@@ -90,19 +86,10 @@ namespace JALLATIX.CU.Common.ViewModel
                     AddGroups(domainItem, domain.DomainCode, "0", groups);
                     RootDataSource.Add(domainItem);
                 }
-            });
-            if (!IsLazyLoad)
-            {
-                foreach (TreeItemBase item in ParentDict.Values.ToList()) cameras[item] = Cameras(item);
-            }
-            OnUi(() =>
-            {
-                foreach (var pair in cameras) AddCameras(pair.Key, pair.Value);
                 OnLoaded();
             });
         }
 
-        /// <summary>Empties the tree and loads it again.</summary>
         public void Reload()
         {
             OnUi(() =>
@@ -130,7 +117,6 @@ namespace JALLATIX.CU.Common.ViewModel
             return RootDataSource.OfType<DomainTreeItem>().FirstOrDefault(p => p.Entity.DomainCode == domainCode);
         }
 
-        /// <summary>True once the node's cameras are in the tree.</summary>
         public bool HasLoaded(TreeListNode node)
         {
             var item = node.Content as TreeItemBase;

@@ -60,7 +60,6 @@ namespace JALLATIX.CU.Entity.DTO
         public string DomainCode { get; set; }
         public string DomainName { get; set; }
 
-        /// <summary>The domain's top-level groups.</summary>
         public List<DeviceGroupEntity> Children { get; set; }
     }
 

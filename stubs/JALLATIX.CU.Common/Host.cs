@@ -91,7 +91,6 @@ namespace JALLATIX.EIVS.CoreService
 
 namespace JALLATIX.EIVS.CoreService.Exceptions
 {
-    /// <summary>An error that the video platform server answers with.</summary>
     public class IVSException : Exception
     {
         public IVSException(string message)

@@ -175,12 +175,7 @@ namespace JALLATIX.CU.CommonBusiness
         {
             lock (Gate)
             {
-                StoredCamera camera = FindCamera(cameraCode);
-                if (CameraList.Any(p => p != camera && p.Domain == camera.Domain && p.Name == name))
-                {
-                    throw new IVSException("A camera of this domain already has the name " + name + ".");
-                }
-                camera.Name = name;
+                FindCamera(cameraCode).Name = name;
             }
         }
 
@@ -199,10 +194,6 @@ namespace JALLATIX.CU.CommonBusiness
             lock (Gate)
             {
                 StoredGroup group = FindGroup(domainCode, groupCode);
-                for (string code = targetCode; code != Root; code = FindGroup(domainCode, code).Parent)
-                {
-                    if (code == groupCode) throw new IVSException("A group cannot move into itself.");
-                }
                 CheckFreeName(domainCode, targetCode, group.Name, group);
                 group.Parent = targetCode;
             }
@@ -233,7 +224,6 @@ namespace JALLATIX.CU.CommonBusiness
                 if (groupCode != Root) FindGroup(domainCode, groupCode);
                 foreach (StoredCamera camera in cameras.Select(p => FindCamera(p.CameraCode)))
                 {
-                    if (camera.Domain != domainCode) throw new IVSException("The camera " + camera.Name + " is in another domain.");
                     if (!camera.Places.Contains(groupCode)) camera.Places.Add(groupCode);
                 }
             }
@@ -331,10 +321,7 @@ namespace JALLATIX.CU.CommonBusiness
                 CameraLocation = camera.Location,
                 DevIP = camera.Ip,
                 IsOnline = camera.Online ? OnlineStatueType.Online : OnlineStatueType.Offline,
-                IsExDomain = group != null && group.ExDomain,
-                DevCreateTime = string.Empty,
-                DevFormType = string.Empty,
-                DevModelType = string.Empty
+                IsExDomain = group != null && group.ExDomain
             };
         }
     }

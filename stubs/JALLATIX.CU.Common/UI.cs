@@ -52,7 +52,6 @@ namespace JALLATIX.CU.Common.UI
 
     internal static class DialogPanel
     {
-        /// <summary>The elements one below the other, above an OK (default) and a Cancel button.</summary>
         public static StackPanel Create(out Button ok, params UIElement[] elements)
         {
             ok = new Button { Content = "OK", IsDefault = true, MinWidth = 75 };
@@ -68,26 +67,15 @@ namespace JALLATIX.CU.Common.UI
 
     internal static class ValidationCheck
     {
-        /// <summary>True when a binding below the element holds an invalid value; shows the first error when asked.</summary>
-        public static bool HasErrors(DependencyObject element, bool showMessage)
+        /// <summary>True when a binding below the element holds an invalid value.</summary>
+        public static bool HasErrors(DependencyObject element)
         {
-            DependencyObject invalid = Invalid(element);
-            if (invalid != null && showMessage)
-            {
-                MessageBox.Show(Convert.ToString(Validation.GetErrors(invalid).First().ErrorContent));
-            }
-            return invalid != null;
-        }
-
-        private static DependencyObject Invalid(DependencyObject element)
-        {
-            if (Validation.GetHasError(element)) return element;
+            if (Validation.GetHasError(element)) return true;
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
             {
-                DependencyObject invalid = Invalid(VisualTreeHelper.GetChild(element, i));
-                if (invalid != null) return invalid;
+                if (HasErrors(VisualTreeHelper.GetChild(element, i))) return true;
             }
-            return null;
+            return false;
         }
     }
 
@@ -105,7 +93,7 @@ namespace JALLATIX.CU.Common.UI
 
         public bool GetValidationErrors(bool showMessage)
         {
-            return ValidationCheck.HasErrors(this, showMessage);
+            return ValidationCheck.HasErrors(this);
         }
     }
 
@@ -128,7 +116,7 @@ namespace JALLATIX.CU.Common.UI
 
         public bool GetValidationErrors(bool showMessage)
         {
-            return ValidationCheck.HasErrors(this, showMessage);
+            return ValidationCheck.HasErrors(this);
         }
 
         protected override void OnClosed(EventArgs e)
@@ -179,7 +167,6 @@ namespace JALLATIX.CU.Common.UI
             Owner = Application.Current == null ? null : Application.Current.MainWindow;
         }
 
-        /// <summary>True when the "do not ask again" box was checked.</summary>
         public bool ShowMore
         {
             get { return doNotAskAgain.IsChecked == true; }

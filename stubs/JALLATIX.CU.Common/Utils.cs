@@ -75,7 +75,6 @@ namespace JALLATIX.CU.Common.Utils
         }
     }
 
-    /// <summary>An enum value with its text ("EnumType.Value" in the language strings).</summary>
     public class EnumItem<T>
     {
         public EnumItem(T value)
@@ -175,7 +174,6 @@ namespace JALLATIX.CU.Common.Utils
             return result;
         }
 
-        /// <summary>A shallow copy: the same field values in a new object.</summary>
         public static T Copy<T>(this T source)
         {
             MethodInfo clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -232,7 +230,7 @@ namespace JALLATIX.CU.Common.Utils
             };
             ok.Click += (s, e) =>
             {
-                var args = new TreeListCellValidationEventArgs(node.Content, column, box.Text);
+                var args = new TreeListCellValidationEventArgs(box.Text);
                 treeList.View.RaiseValidateCell(args);
                 if (args.IsValid) window.DialogResult = true;
                 else error.Text = args.ErrorContent;
@@ -251,7 +249,6 @@ namespace JALLATIX.CU.Common.Utils
 
     public static class LoadingUtils
     {
-        /// <summary>Shows the element as busy (wait cursor, no input) or as ready again.</summary>
         public static void ShowLoadingAdornerManual(FrameworkElement element, bool show)
         {
             element.IsEnabled = !show;

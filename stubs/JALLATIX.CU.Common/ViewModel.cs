@@ -28,7 +28,6 @@ namespace ViewModelSupport
 
 namespace JALLATIX.CU.Common.ViewModel
 {
-    /// <summary>A view that can tell whether any of its fields holds an invalid value.</summary>
     public interface IValidateView
     {
         bool GetValidationErrors(bool showMessage);
@@ -100,7 +99,7 @@ namespace JALLATIX.CU.Common.ViewModel
 
     public abstract class TreeItemViewModelBase : TreeItemBase
     {
-        public abstract object EntityObject { get; set; }
+        public virtual object EntityObject { get; set; }
     }
 
     public class DomainTreeItem : TreeItemViewModelBase
@@ -112,12 +111,6 @@ namespace JALLATIX.CU.Common.ViewModel
         }
 
         public DomainEntity Entity { get; set; }
-
-        public override object EntityObject
-        {
-            get { return Entity; }
-            set { Entity = (DomainEntity)value; }
-        }
 
         public override string DisplayText
         {
@@ -144,12 +137,6 @@ namespace JALLATIX.CU.Common.ViewModel
                 var parent = Parent as DeviceGroupItem;
                 return parent == null ? 1 : parent.TreeLevel + 1;
             }
-        }
-
-        public override object EntityObject
-        {
-            get { return Entity; }
-            set { Entity = (DeviceGroupEntity)value; }
         }
 
         public override string DisplayText
@@ -186,14 +173,7 @@ namespace JALLATIX.CU.Common.ViewModel
             get { return Entity.CameraType; }
         }
 
-        /// <summary>The checked state of the tree's cameras, shared by the tree's items.</summary>
         public Dictionary<string, bool> CheckDictionary { get; set; }
-
-        public override object EntityObject
-        {
-            get { return Entity; }
-            set { Entity = (VideoInChanInfo)value; }
-        }
 
         public override string DisplayText
         {
@@ -206,18 +186,11 @@ namespace JALLATIX.CU.Common.ViewModel
         public virtual DevEnum DeviceType { get; set; }
     }
 
-    /// <summary>The camera items that a tree has made from the entities it loaded.</summary>
     public class DeviceTreeDataProvider<TEntity, TItem>
     {
-        public DeviceTreeDataProvider()
-        {
-            ItemsList = new List<TItem>();
-        }
-
-        public List<TItem> ItemsList { get; private set; }
+        public List<TItem> ItemsList { get; } = new List<TItem>();
     }
 
-    /// <summary>A tree of domains that a view model fills.</summary>
     public class DomainTreeViewModel : IVSViewModelBase
     {
         public DomainTreeViewModel()
