@@ -7,6 +7,8 @@ namespace JALLATIX.CU.CameraManagement
 {
     public class GroupingCameraViewContent : ViewContentBase
     {
+        private object ctrl;
+
         #region Public Override Methods
 
         public override object Control
@@ -16,9 +18,9 @@ namespace JALLATIX.CU.CameraManagement
                 // The language resources are merged before the panel is built so its text resolves
                 // on first load; this runs on every read of Control.
                 ResourcesService.MergeLanguageByAddInNames("CUCameraManagement", false);
-                // Each read creates a new panel, opened with false, unlike the main screen, which
-                // passes true.
-                return new CtrlCameraManagementRight(false);
+                // The panel is built on the first read and kept, opened with false, unlike the main
+                // screen, which passes true.
+                return ctrl ?? (ctrl = new CtrlCameraManagementRight(false));
             }
         }
 
