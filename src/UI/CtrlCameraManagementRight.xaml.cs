@@ -162,6 +162,7 @@ namespace JALLATIX.CU.CameraManagement.UI
             //  树节点匹配查询结果的摄像头节点  
 
             List<VideoTreeItemViewModel> filterVideoList = sender as List<VideoTreeItemViewModel>;
+            vedioTreeNodes.Clear();
 
             // Nodes are expanded first so that every node exists to be searched, then collapsed
             // again. Only the paths to matched cameras are reopened afterwards.
@@ -918,7 +919,14 @@ namespace JALLATIX.CU.CameraManagement.UI
                 () =>
                     {
                         //  加载分页数据
-                        this.ViewModel.TreeViewModel.GetDeviceListInGreatNet<VideoInChanInfo>(node, this.ViewModel.TreeViewModel.ShowDeviceType);
+                        try
+                        {
+                            this.ViewModel.TreeViewModel.GetDeviceListInGreatNet<VideoInChanInfo>(node, this.ViewModel.TreeViewModel.ShowDeviceType);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogService.Error(ex);
+                        }
 
                         Application.Current.Dispatcher.CheckAndInvoke(
                             () =>
