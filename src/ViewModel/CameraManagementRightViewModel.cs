@@ -717,7 +717,20 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                             var entityList = cameraItemList.Select(p => p.Entity).ToList();
                             // Cameras are added to the target group first and only then removed
                             // from their old groups, so a failed add leaves them where they were.
-                            deviceManageBusiness.DeleteCameraListFromGroup(domainCode, entityList);
+                            try
+                            {
+                                deviceManageBusiness.DeleteCameraListFromGroup(domainCode, entityList);
+                            }
+                            catch (IVSException iex)
+                            {
+                                // The cameras are already in the target group on the server, so the
+                                // tree is reloaded to show where they now stand.
+                                LogService.Error(iex);
+                                MessageBoxDialog.ShowIVSException(iex);
+                                this.Reload();
+                                this.IsLoading = false;
+                                return;
+                            }
                             TreeItemBase parent;
                             if (targetGroupID == "0")
                             {
@@ -751,7 +764,6 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                                     {
                                         p.Entity.GroupCode = targetGroupID;
                                         p.Parent = parent;
-                                        TreeViewModel.VideoItems.Add(p);
                                     });
                                     parent.Children.AddRangeByOrder(cameraItemList, CameraTreeViewViewModel.CompareItem);
                                     this.EndUpdateTree();
@@ -1008,7 +1020,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
 
             if (SearchEntity.DevVender != null)
             {
-                if (SearchEntity.DevVender.VenderName != StringExtensions.FindResource("DevVenderType.All"))
+                if (SearchEntity.DevVender.VenderName != StringExtensions.FindResource("CameraType.All"))
                 {
                     pageInfo.QueryCondition.QueryFieldList.Add(new QueryField()
                     {
