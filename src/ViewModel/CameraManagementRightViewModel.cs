@@ -1075,7 +1075,14 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
             {
                 Task.Factory.StartNew(() =>
                 {
-                    TreeViewModel.QuerySubDevInGreatNet(devSearchParamEntity, new List<IVSDeviceType>() { IVSDeviceType.Camera });
+                    try
+                    {
+                        TreeViewModel.QuerySubDevInGreatNet(devSearchParamEntity, new List<IVSDeviceType>() { IVSDeviceType.Camera });
+                    }
+                    catch (Exception ex)
+                    {
+                        LogService.Error(ex);
+                    }
 
                     Application.Current.Dispatcher.CheckAndInvoke(() =>
                     {
