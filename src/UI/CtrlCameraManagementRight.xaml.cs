@@ -67,8 +67,8 @@ namespace JALLATIX.CU.CameraManagement.UI
             this.InitializeComponent();
             this.DataContext = this.ViewModel = new CameraManagementRightViewModel();
             this.ViewModel.ctrlCameraManagementRight = this;
-            this.ViewModel.ShowAdnoreEvent += this.ShowAdnore;
-            this.ViewModel.UnshowAdnoreEvent += this.UnshowAdnore;
+            this.ViewModel.ShowAdornerEvent += this.ShowAdorner;
+            this.ViewModel.UnshowAdornerEvent += this.UnshowAdorner;
 
             if (showSearchArea)
             {
@@ -110,12 +110,12 @@ namespace JALLATIX.CU.CameraManagement.UI
             }
         }
 
-        private void ShowAdnore()
+        private void ShowAdorner()
         {
             LoadingUtils.ShowLoadingAdornerManual(this.treeList, true);
         }
 
-        private void UnshowAdnore()
+        private void UnshowAdorner()
         {
             LoadingUtils.ShowLoadingAdornerManual(this.treeList, false);
         }

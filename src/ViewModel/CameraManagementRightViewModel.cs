@@ -38,8 +38,8 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         public event EventHandler EndDataUpdate;
         bool showTipDialog = true;
 
-        public event Action ShowAdnoreEvent;
-        public event Action UnshowAdnoreEvent;
+        public event Action ShowAdornerEvent;
+        public event Action UnshowAdornerEvent;
         public bool IsLoading
         {
             get
@@ -83,9 +83,9 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
 
         private void TreeViewModelOnDataLoaded(object sender, EventArgs e)
         {
-            if (null != UnshowAdnoreEvent)
+            if (null != UnshowAdornerEvent)
             {
-                UnshowAdnoreEvent();
+                UnshowAdornerEvent();
             }
             // The tree can finish loading on a background thread, so expanding nodes and
             // re-enabling buttons go through the UI dispatcher.
@@ -378,7 +378,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                 return;
             }
 
-            if (null != ShowAdnoreEvent) ShowAdnoreEvent();
+            if (null != ShowAdornerEvent) ShowAdornerEvent();
 
             var selectedGroups = new List<DeviceGroupEntity>();
             var selectedCameras = new List<VideoInChanInfo>();
@@ -448,7 +448,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                 LogService.Error(ex.Message + ex.StackTrace);
             }
             // The busy indicator is hidden on success and on failure alike.
-            if (null != UnshowAdnoreEvent) UnshowAdnoreEvent();
+            if (null != UnshowAdornerEvent) UnshowAdornerEvent();
 
         }
 

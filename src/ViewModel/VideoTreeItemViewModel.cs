@@ -168,10 +168,10 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
     /// </summary>
     public class VideoItemComparer : IComparer<CameraTreeItemViewModel>
     {
-        static readonly VideoItemComparer StaticCmparer = new VideoItemComparer();
+        static readonly VideoItemComparer StaticComparer = new VideoItemComparer();
         internal static VideoItemComparer Comparer
         {
-            get { return StaticCmparer; }
+            get { return StaticComparer; }
         }
         public int Compare(CameraTreeItemViewModel x, CameraTreeItemViewModel y)
         {
