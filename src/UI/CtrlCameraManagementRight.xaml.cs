@@ -45,7 +45,7 @@ namespace JALLATIX.CU.CameraManagement.UI
         /// <summary>
         /// 查询出的摄像头节点
         /// </summary>
-        private List<TreeListNode> vedioTreeNodes = new List<TreeListNode>();  //  保存摄像头TreeNode
+        private List<TreeListNode> videoTreeNodes = new List<TreeListNode>();  //  保存摄像头TreeNode
         /// <summary>
         /// 已加载
         /// </summary>
@@ -82,7 +82,7 @@ namespace JALLATIX.CU.CameraManagement.UI
             this.ViewModel.TreeViewModel.ExpandToRow = this.ExpandToRow;
             this.ViewModel.ExpandAll = this.view.ExpandAllNodes;
             this.ViewModel.TreeViewModel.Loaded += this.TreeViewModel_Loaded;
-            this.ViewModel.RenameedProcess = this.RenameedProcess;
+            this.ViewModel.RenamedProcess = this.RenamedProcess;
             this.ViewModel.TreeViewModel.ShowIVSProgressBar = this.ShowIVSProgressBar;
         }
 
@@ -157,37 +157,37 @@ namespace JALLATIX.CU.CameraManagement.UI
             }
         }
 
-        private void ViewModel_RefreshExpendNodes(object sender, EventArgs e)
+        private void ViewModel_RefreshExpandNodes(object sender, EventArgs e)
         {
             //  树节点匹配查询结果的摄像头节点  
 
             List<VideoTreeItemViewModel> filterVideoList = sender as List<VideoTreeItemViewModel>;
-            vedioTreeNodes.Clear();
+            videoTreeNodes.Clear();
 
             // Nodes are expanded first so that every node exists to be searched, then collapsed
             // again. Only the paths to matched cameras are reopened afterwards.
             treeList.View.ExpandAllNodes();
-            treeList.View.Nodes.ForEach(p => this.GetVedioNodes(p, filterVideoList));
+            treeList.View.Nodes.ForEach(p => this.GetVideoNodes(p, filterVideoList));
             treeList.View.CollapseAllNodes();
 
-            vedioTreeNodes.ForEach(ExpendSearchNodes);
+            videoTreeNodes.ForEach(ExpandSearchNodes);
         }
 
         //  获取树节点匹配查询结果的摄像头节点
-        private void GetVedioNodes(TreeListNode node, List<VideoTreeItemViewModel> filterVideoList)
+        private void GetVideoNodes(TreeListNode node, List<VideoTreeItemViewModel> filterVideoList)
         {
             if (node.Content is VideoTreeItemViewModel)
             {
                 if (filterVideoList.Contains(node.Content as VideoTreeItemViewModel))
                 {
-                    vedioTreeNodes.Add(node);
+                    videoTreeNodes.Add(node);
                 }
             }
 
-            node.Nodes.ForEach(p => this.GetVedioNodes(p, filterVideoList));
+            node.Nodes.ForEach(p => this.GetVideoNodes(p, filterVideoList));
         }
 
-        private void ExpendSearchNodes(TreeListNode node)
+        private void ExpandSearchNodes(TreeListNode node)
         {
             if (node == null)
                 return;
@@ -200,7 +200,7 @@ namespace JALLATIX.CU.CameraManagement.UI
             else
             {
                 treeList.View.ExpandNode(node.RowHandle);
-                this.ExpendSearchNodes(node.ParentNode);
+                this.ExpandSearchNodes(node.ParentNode);
             }
         }
 
@@ -228,7 +228,7 @@ namespace JALLATIX.CU.CameraManagement.UI
 
             }));
 
-            this.ViewModel.RefreshExpendNodes += ViewModel_RefreshExpendNodes;
+            this.ViewModel.RefreshExpandNodes += ViewModel_RefreshExpandNodes;
         }
 
         private void renameGroup_ItemClick(object sender, ItemClickEventArgs e)
@@ -245,7 +245,7 @@ namespace JALLATIX.CU.CameraManagement.UI
         }
 
         //  当重命名前与前一节点摄像头名称相同，重命名之后，删除所有重名节点
-        public void RenameedProcess()
+        public void RenamedProcess()
         {
             if (this.view.FocusedNode != null)
             {

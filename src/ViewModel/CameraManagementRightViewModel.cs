@@ -32,8 +32,8 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         public bool IsSearch = false;
 
         public Action<object, object, object> RenameItem { get; set; }
-        public Action RenameedProcess { get; set; }
-        public event EventHandler RefreshExpendNodes;
+        public Action RenamedProcess { get; set; }
+        public event EventHandler RefreshExpandNodes;
         public event EventHandler BeginDataUpdate;
         public event EventHandler EndDataUpdate;
         bool showTipDialog = true;
@@ -333,9 +333,9 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                             {
                                 p.DisplayText = newValue.ToString();
                             });
-                    if (null != RenameedProcess)
+                    if (null != RenamedProcess)
                     {
-                        RenameedProcess();
+                        RenamedProcess();
                     }
                 }
             }
@@ -389,10 +389,10 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                 p =>
                 {
 
-                    // isFirst is a shared field that SetNewDelteItems overwrites, so it must be
+                    // isFirst is a shared field that SetNewDeleteItems overwrites, so it must be
                     // reset before each item is checked.
                     isFirst = false;
-                    SetNewDelteItems(p.Parent);
+                    SetNewDeleteItems(p.Parent);
                     if (isFirst)
                     {
                         newDeleteItems.Add(p);
@@ -458,7 +458,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         /// compared against the selection. An item under a selected group is skipped, because
         /// deleting the group already covers it.
         /// </summary>
-        private void SetNewDelteItems(TreeItemBase parent)
+        private void SetNewDeleteItems(TreeItemBase parent)
         {
             if (null == parent || null == parent.Parent)
             {
@@ -470,7 +470,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                 isFirst = false;
                 return;
             }
-            SetNewDelteItems(parent.Parent);
+            SetNewDeleteItems(parent.Parent);
         }
 
         private void RemoveSelectedItems(List<TreeItemBase> newDeleteItems)
@@ -485,9 +485,9 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
             foreach (var deviceGroup in groupByDomainItem)
             {
                 DomainTreeItem domainItem = TreeViewModel.GetDomainItem(deviceGroup.Key);
-                var chiledCameraList = deviceGroup.GetChilrenRecursion<TreeItemBase, VideoTreeItemViewModel>(p => p.Children);
+                var childCameraList = deviceGroup.GetChilrenRecursion<TreeItemBase, VideoTreeItemViewModel>(p => p.Children);
 
-                foreach (var cameraItem in chiledCameraList)
+                foreach (var cameraItem in childCameraList)
                 {
                     var tempCamera = cameraItem;
                     // i is the number of tree entries for this camera. A value of 1 means this is

@@ -41,13 +41,13 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         /// </summary>
         public ICommand CancelCommand
         {
-            get { return new DelegateCommand(this.CancleDeviceCopy, null); }
+            get { return new DelegateCommand(this.CancelDeviceCopy, null); }
         }
         private void CamerasCopyAndMove()
         {
             DialogResult = true;
         }
-        private void CancleDeviceCopy()
+        private void CancelDeviceCopy()
         {
             DialogResult = false;
         }

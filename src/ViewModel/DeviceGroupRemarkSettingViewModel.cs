@@ -40,7 +40,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
 
         public ICommand CancelCommand
         {
-            get { return new DelegateCommand(this.CancleDeviceGroupRemark, null); }
+            get { return new DelegateCommand(this.CancelDeviceGroupRemark, null); }
         }
       
         private void SubDeviceGroupRemark()
@@ -53,7 +53,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
             // Setting DialogResult is the only signal to the view that it should close and accept.
             DialogResult = true;
         }
-        private void CancleDeviceGroupRemark()
+        private void CancelDeviceGroupRemark()
         {
             DialogResult = false;
         }
