@@ -387,7 +387,7 @@ namespace JALLATIX.CU.CameraManagement.UI
 
                 //   目标树节点不能是选中的树节点，也不能是选中树节点的子节点
                 if (this.treeList.View.SelectedRows
-                        .Select(seletedItem => seletedItem as TreeItemBase)
+                        .Select(selectedItem => selectedItem as TreeItemBase)
                         .Any(treeItem => targetDomain != GetTreeItemDomainCode(treeItem)))
                 {
                     e.AllowDrop = false;
@@ -487,8 +487,8 @@ namespace JALLATIX.CU.CameraManagement.UI
             // 只能拖动同一个域类型的节点
             if (this.treeList.View.SelectedRows.Count > 1)
             {
-                var item0 = this.treeList.View.SelectedRows[0] as TreeItemBase;
-                string firstDomainCode = GetTreeItemDomainCode(item0);
+                var firstItem = this.treeList.View.SelectedRows[0] as TreeItemBase;
+                string firstDomainCode = GetTreeItemDomainCode(firstItem);
 
                 if (firstDomainCode == null)
                 {
@@ -498,9 +498,9 @@ namespace JALLATIX.CU.CameraManagement.UI
 
                 for (int i = 1; i < this.treeList.View.SelectedRows.Count; i++)
                 {
-                    var itemi = this.treeList.View.SelectedRows[i] as TreeItemBase;
+                    var item = this.treeList.View.SelectedRows[i] as TreeItemBase;
 
-                    if (firstDomainCode != GetTreeItemDomainCode(itemi))
+                    if (firstDomainCode != GetTreeItemDomainCode(item))
                     {
                         e.CanDrag = false;
                         return;
@@ -564,10 +564,8 @@ namespace JALLATIX.CU.CameraManagement.UI
                 //   Drop根节点下面，从根节点下移动到根节点
                 if (e.HitInfo.RowHandle == 0)
                 {
-                    bool condition = this.sourceTree.Any(pair => pair.Key.Parent == null);
-
                     //  老节点没有父节点
-                    if (condition)
+                    if (this.sourceTree.Any(pair => pair.Key.Parent == null))
                     {
                         Application.Current.Dispatcher.BeginInvoke(new Action(() => this.MoveInRoot(this.sourceTree)));
                     }
@@ -830,12 +828,12 @@ namespace JALLATIX.CU.CameraManagement.UI
         {
             // Names must be 1 to 40 characters. The placeholders fill the regex repetition range
             // with those bounds, and the same bounds are written into the error text.
-            Regex oRe = new Regex("^([^'|\"|)|;|<|>|$|%|@|\\-|:|/|?|*|\\\\|\\|]?(-(?!-))?){{PARAM=0},{PARAM=1}}$".Replace("{PARAM=0}", "1").Replace("{PARAM=1}", "40"));
+            Regex nameRegex = new Regex("^([^'|\"|)|;|<|>|$|%|@|\\-|:|/|?|*|\\\\|\\|]?(-(?!-))?){{PARAM=0},{PARAM=1}}$".Replace("{PARAM=0}", "1").Replace("{PARAM=1}", "40"));
 
             if ((e.Value == null) ||
                 (e.Value.ToString().Length > 40) ||
                 (e.Value.ToString().Length == 0) ||
-                !oRe.Match(e.Value.ToString()).Success)
+                !nameRegex.Match(e.Value.ToString()).Success)
             {
                 e.SetError("VALIDATE_COMMON_NAME_SPEC_CHARACTER".FindResource().Replace("{0}", "1").Replace("{1}", "40"), ErrorType.Critical);
             }

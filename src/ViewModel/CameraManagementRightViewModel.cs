@@ -489,19 +489,18 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
 
                 foreach (var cameraItem in childCameraList)
                 {
-                    var tempCamera = cameraItem;
                     // i is the number of tree entries for this camera. A value of 1 means this is
                     // its last place in the tree.
-                    int i = treeViewModel.VideoItems.BinarySearchCount(tempCamera, VideoItemComparer.Comparer);
+                    int i = treeViewModel.VideoItems.BinarySearchCount(cameraItem, VideoItemComparer.Comparer);
                     if (i == 1)
                     {
-                        domainItem.Children.Add(tempCamera);
-                        tempCamera.Parent = domainItem;
-                        tempCamera.Entity.GroupCode = "0";
+                        domainItem.Children.Add(cameraItem);
+                        cameraItem.Parent = domainItem;
+                        cameraItem.Entity.GroupCode = "0";
                     }
                     else
                     {
-                        treeViewModel.VideoItems.Remove(tempCamera);
+                        treeViewModel.VideoItems.Remove(cameraItem);
                     }
                 }
 
@@ -519,26 +518,25 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                 DomainTreeItem domainItem = TreeViewModel.GetDomainItem(cam.Key);
                 foreach (VideoTreeItemViewModel camera in cam)
                 {
-                    var tempCamera = camera;
                     // The count is taken before the node leaves its parent. Removing it from
                     // Children does not change VideoItems, so the count still includes this entry.
-                    int i = treeViewModel.VideoItems.BinarySearchCount(tempCamera, VideoItemComparer.Comparer);
-                    tempCamera.Parent.Children.Remove(tempCamera);
+                    int i = treeViewModel.VideoItems.BinarySearchCount(camera, VideoItemComparer.Comparer);
+                    camera.Parent.Children.Remove(camera);
                     if (i == 1)
                     {
                         // A camera that already sits directly under the domain root is not added
                         // there a second time.
-                        if (tempCamera.Parent != domainItem)
+                        if (camera.Parent != domainItem)
                         {
-                            domainItem.Children.Add(tempCamera);
-                            tempCamera.Parent = domainItem;
-                            tempCamera.Entity.GroupCode = "0";
+                            domainItem.Children.Add(camera);
+                            camera.Parent = domainItem;
+                            camera.Entity.GroupCode = "0";
                         }
 
                     }
                     else
                     {
-                        treeViewModel.VideoItems.Remove(tempCamera);
+                        treeViewModel.VideoItems.Remove(camera);
                     }
                 }
 
@@ -868,8 +866,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
             {
                 return null;
             }
-            var domainCode = camera.Entity.DomainCode;
-            return domainCode;
+            return camera.Entity.DomainCode;
         }
 
 
@@ -898,7 +895,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
 
             if (cameras.Count > 0)
             {
-                var domainCode = (cameras[0] as VideoTreeItemViewModel).Entity.DomainCode;
+                var domainCode = cameras[0].Entity.DomainCode;
 
                 var cameraItemList = this.AddCamerasToTargetOnMoved(domainCode, cameras, targetItem, pTargetGroupID);
                 var entityList = cameras.Select(p => p.Entity).ToList();
@@ -926,9 +923,8 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                  );
             }
 
-            var randDt = from p in draggedItems.OfType<DeviceGroupItem>()
-                         select (DeviceGroupItem)p;
-            foreach (var p in randDt)//items device group
+            var draggedGroups = draggedItems.OfType<DeviceGroupItem>();
+            foreach (var p in draggedGroups)//items device group
             {
                 // A group dropped onto its current parent needs no server call.
                 if (p.Entity.ParentGroupID == pTargetGroupID)//no need to do anything

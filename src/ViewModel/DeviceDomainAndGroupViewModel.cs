@@ -63,9 +63,9 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         {
             try
             {
-                DeviceManageBusiness ds = new DeviceManageBusiness();
+                DeviceManageBusiness deviceManageBusiness = new DeviceManageBusiness();
                 //Domain
-                List<DomainEntity> domainList = ds.GetDomainInfoInTree();
+                List<DomainEntity> domainList = deviceManageBusiness.GetDomainInfoInTree();
                 // Only the domain matching domainCode becomes a root; a domain-load error is
                 // logged, and the loop below then has no roots to fill.
                 StartDataUpdate(() =>
