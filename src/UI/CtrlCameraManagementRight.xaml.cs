@@ -28,7 +28,7 @@ using System.Text.RegularExpressions;
 namespace JALLATIX.CU.CameraManagement.UI
 {
     /// <summary>
-    /// ctrlCameraManagement.xaml 的交互逻辑
+    /// CtrlCameraManagementRight.xaml 的交互逻辑
     /// </summary>
     public partial class CtrlCameraManagementRight : BaseUserControl
     {

@@ -14,14 +14,12 @@ using JALLATIX.EIVS.CoreService;
 namespace JALLATIX.CU.CameraManagement.ViewModel
 {
     /// <summary>
-    /// 设别域组织树
+    /// 设备域组织树
+    /// Picker tree limited to one domain and its local groups, used when copying or moving
+    /// cameras.
     /// </summary>
     internal class DeviceDomainAndGroupViewModel : DomainTreeViewModel
     {
-        /// <summary>
-        /// Picker tree limited to one domain and its local groups, used when copying or moving
-        /// cameras.
-        /// </summary>
         public DeviceTreeBusiness deviceTreeBusiness = new DeviceTreeBusiness();
         public List<DeviceGroupEntity> _groupList = new List<DeviceGroupEntity>();
         public bool? DialogResult
