@@ -23,7 +23,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
     /// </summary>
     public class CameraTreeViewViewModel : CameraTreeViewModel
     {
-        private readonly CameManagementBusiness cameManaBusiness = new CameManagementBusiness();
+        private readonly CameManagementBusiness cameManagementBusiness = new CameManagementBusiness();
 
         /// <summary>
         /// 异域列表.
@@ -52,7 +52,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         {
             RootDataSource.Clear();
             VideoItems.Clear();
-            cameManaBusiness.ClearData();
+            cameManagementBusiness.ClearData();
             LoadInfo();
         }
 
@@ -142,25 +142,25 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
         /// </summary>
         internal static int CompareItem(TreeItemBase itemSource, TreeItemBase itemCompare)
         {
-            var comparerSource = itemSource as DeviceGroupItem;
-            var comparerTarget = itemCompare as DeviceGroupItem;
-            if (comparerSource != null && comparerTarget != null)
+            var groupSource = itemSource as DeviceGroupItem;
+            var groupTarget = itemCompare as DeviceGroupItem;
+            if (groupSource != null && groupTarget != null)
             {
-                if (comparerSource.Entity.IsExDomain && !comparerTarget.Entity.IsExDomain)
+                if (groupSource.Entity.IsExDomain && !groupTarget.Entity.IsExDomain)
                 {
                     return -1;
                 }
-                else if (!comparerSource.Entity.IsExDomain && comparerTarget.Entity.IsExDomain)
+                else if (!groupSource.Entity.IsExDomain && groupTarget.Entity.IsExDomain)
                 {
                     return 1;
                 }
-                return String.Compare(comparerSource.DisplayText, comparerTarget.DisplayText, StringComparison.CurrentCulture);
+                return String.Compare(groupSource.DisplayText, groupTarget.DisplayText, StringComparison.CurrentCulture);
             }
-            else if (comparerSource == null && comparerTarget == null)
+            else if (groupSource == null && groupTarget == null)
             {
-                var ownerSource = itemSource as VideoTreeItemViewModel;
-                var ownerTarget = itemCompare as VideoTreeItemViewModel;
-                if (ownerTarget != null && ownerSource != null)
+                var cameraSource = itemSource as VideoTreeItemViewModel;
+                var cameraTarget = itemCompare as VideoTreeItemViewModel;
+                if (cameraTarget != null && cameraSource != null)
                 {
                     return String.Compare(itemSource.DisplayText, itemCompare.DisplayText, StringComparison.CurrentCulture);
                 }
@@ -169,7 +169,7 @@ namespace JALLATIX.CU.CameraManagement.ViewModel
                     return 1;
                 }
             }
-            if (comparerSource != null)
+            if (groupSource != null)
             {
                 return -1;
             }
