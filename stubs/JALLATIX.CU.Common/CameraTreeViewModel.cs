@@ -92,14 +92,16 @@ namespace JALLATIX.CU.Common.ViewModel
 
         public void Reload()
         {
-            OnUi(() =>
-            {
-                RootDataSource.Clear();
-                Items.Clear();
-                ParentDict.Clear();
-                loadedItems.Clear();
-            });
+            OnUi(ClearTree);
             LoadInfo();
+        }
+
+        private void ClearTree()
+        {
+            RootDataSource.Clear();
+            Items.Clear();
+            ParentDict.Clear();
+            loadedItems.Clear();
         }
 
         protected virtual void OnLoaded()
@@ -141,10 +143,7 @@ namespace JALLATIX.CU.Common.ViewModel
             List<DomainEntity> domains = new DeviceManageBusiness().GetDomainInfoInTree();
             OnUi(() =>
             {
-                RootDataSource.Clear();
-                Items.Clear();
-                ParentDict.Clear();
-                loadedItems.Clear();
+                ClearTree();
                 foreach (DomainEntity domain in domains.Where(p => found.Any(c => c.DomainCode == p.DomainCode)))
                 {
                     var domainItem = new DomainTreeItem(domain);
